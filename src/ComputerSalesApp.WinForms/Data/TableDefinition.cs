@@ -1,0 +1,16 @@
+#nullable disable
+
+namespace ComputerSalesApp.Data;
+
+internal enum FieldKind
+{
+    Text,
+    Integer,
+    Decimal,
+    Date,
+    Boolean,
+    Combo,
+    Status,
+    Role,
+    Password
+}
