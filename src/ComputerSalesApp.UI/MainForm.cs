@@ -274,6 +274,7 @@ internal sealed class MainForm : Form
         _reportCustomerCombo.Dock = DockStyle.Top;
         _reportCustomerCombo.Font = AppTheme.Regular(10F);
         _reportCustomerCombo.Enabled = _session.IsAdmin;
+        _reportCustomerCombo.SelectedIndexChanged += async (_, _) => await SetLatestReportDateAsync();
         filters.Controls.Add(_reportCustomerCombo, 0, 1);
 
         _reportDatePicker.Format = DateTimePickerFormat.Short;
@@ -523,6 +524,7 @@ internal sealed class MainForm : Form
         _reportCustomerCombo.ValueMember = "Id";
         _reportCustomerCombo.DisplayMember = "Text";
         _reportCustomerCombo.DataSource = items;
+        _reportCustomerCombo.Enabled = _session.IsAdmin;
 
         if (items.Count == 0)
         {

@@ -2,15 +2,15 @@ namespace ComputerSalesApp.Data;
 
 internal static class ConnectionSettings
 {
-    public const string Schema = "sales_user";
+    public const string Schema = "syvivel";
 
     public const string ConnectionString =
-        "Host=db.example;" +
+        "Host=localhost;" +
         "Port=5432;" +
         "Database=dbwork;" +
         "Username=sales_user;" +
         "Password=CHANGE_ME;" +
-        "Search Path=sales_user,public;" +
+        "Search Path=syvivel,public;" +
         "Pooling=true;" +
         "Timeout=15;" +
         "Command Timeout=30;" +

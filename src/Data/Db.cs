@@ -8,6 +8,8 @@ namespace ComputerSalesApp.Data;
 
 internal static class Db
 {
+    public const string Schema = ConnectionSettings.Schema;
+
     public static NpgsqlConnection CreateConnection() => new(ConnectionSettings.ConnectionString);
 
     public static async Task<DataTable> QueryAsync(
@@ -17,7 +19,7 @@ internal static class Db
         await using var connection = CreateConnection();
         await connection.OpenAsync();
 
-        await using var command = new NpgsqlCommand(sql, connection);
+        using var command = new NpgsqlCommand(sql, connection);
         configureParameters?.Invoke(command.Parameters);
 
         await using var reader = await command.ExecuteReaderAsync();
@@ -34,7 +36,7 @@ internal static class Db
         await using var connection = CreateConnection();
         await connection.OpenAsync();
 
-        await using var command = new NpgsqlCommand(sql, connection);
+        using var command = new NpgsqlCommand(sql, connection);
         configureParameters?.Invoke(command.Parameters);
 
         return await command.ExecuteNonQueryAsync();

@@ -19,7 +19,7 @@ from {ConnectionSettings.FullName("fn_authenticate_user")}(@login, @password);";
         await using var connection = Db.CreateConnection();
         await connection.OpenAsync();
 
-        await using var command = new NpgsqlCommand(sql, connection);
+        using var command = new NpgsqlCommand(sql, connection);
         command.Parameters.AddWithValue("login", login);
         command.Parameters.AddWithValue("password", password);
 

@@ -363,7 +363,7 @@ internal sealed class TableRepository
 
     private static async Task UpdateUserAsync(int id, Dictionary<string, object?> values)
     {
-        var password = Convert.ToString(values.GetValueOrDefault("password")) ?? string.Empty;
+        var password = Convert.ToString(values.TryGetValue("password", out var value) ? value : null) ?? string.Empty;
 
         var sql = string.IsNullOrWhiteSpace(password)
             ? """

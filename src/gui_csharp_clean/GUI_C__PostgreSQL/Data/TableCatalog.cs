@@ -4,7 +4,7 @@ namespace ComputerSalesApp.Data;
 
 internal static class TableCatalog
 {
-    private static string S => "sales_schema";
+    private static string S => ConnectionSettings.Schema;
 
     public static List<TableDefinition> CreateTables(UserSession session)
     {
