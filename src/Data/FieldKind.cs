@@ -1,5 +1,3 @@
-#nullable disable
-
 namespace ComputerSalesApp.Data;
 
 internal enum FieldKind

@@ -3,8 +3,6 @@ using ComputerSalesApp.Models;
 using ComputerSalesApp.Services;
 using Npgsql;
 
-#nullable disable
-
 namespace ComputerSalesApp.Data;
 
 internal sealed class TableRepository
@@ -29,7 +27,7 @@ internal sealed class TableRepository
         if (field.Nullable)
             items.Add(new ComboItem { Id = null, Text = "(не выбрано)" });
 
-        var table = await Db.QueryAsync(field.ReferenceSql);
+        var table = await Db.QueryAsync(field.ReferenceSql!);
 
         foreach (DataRow row in table.Rows)
         {
