@@ -6,7 +6,7 @@ internal static class ErrorHandler
 {
     public static void Show(string title, string userAction, Exception ex)
     {
-        System.Windows.Forms.MessageBox.Show(
+        MessageBox.Show(
             BuildMessage(userAction, ex),
             title,
             MessageBoxButtons.OK,
@@ -15,7 +15,7 @@ internal static class ErrorHandler
 
     public static void ShowInfo(string title, string message)
     {
-        System.Windows.Forms.MessageBox.Show(
+        MessageBox.Show(
             message,
             title,
             MessageBoxButtons.OK,
@@ -24,11 +24,11 @@ internal static class ErrorHandler
 
     public static bool Confirm(string message)
     {
-        return System.Windows.Forms.MessageBox.Show(
+        return MessageBox.Show(
             message,
             "Подтверждение",
             MessageBoxButtons.YesNo,
-            MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes;
+            MessageBoxIcon.Question) == DialogResult.Yes;
     }
 
     private static string BuildMessage(string userAction, Exception ex)
